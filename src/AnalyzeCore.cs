@@ -340,10 +340,10 @@ namespace MELTETIX.CalculateCore
                         int tempSiteCount = polorgrid_.SiteCount;
 
                         // Edge sectors are computed three times: on the combined flatness map for
-                        // the ES* values, and on the raw front and back maps for the ZDD values.
+                        // the ES* values, and on the rotated front and back maps for the ZDD values.
                         CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dres = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(flatnessheightMap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
-                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresf = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(frontheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
-                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresb = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(backheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
+                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresf = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormFrontheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
+                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresb = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormBackheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
 
                         SectorFlatnessResult sectorFlatnessResult = new SectorFlatnessResult()
                         {
@@ -783,21 +783,19 @@ namespace MELTETIX.CalculateCore
                     if (NormFrontheightmap != null)
                     {
                         MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Debug, "Enter into DoGetWaferIPD");
-                        // The trailing literals 2.33, 53.0 and 10.0 are passed the same way for
-                        // every side and direction.
                         CLR_MELTETIXProc.DoublePixelsMapEx tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(
                             NormFrontheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 1, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 1, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 1, tempDoublePixelsMapEx));
 
                         tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(NormFrontheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 2, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 2, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 2, tempDoublePixelsMapEx));
 
                         tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(NormFrontheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 3, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 3, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 3, tempDoublePixelsMapEx));
 
@@ -808,17 +806,17 @@ namespace MELTETIX.CalculateCore
                         MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Debug, "Enter into DoGetWaferIPD");
                         CLR_MELTETIXProc.DoublePixelsMapEx tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(
                             NormBackheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 1, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 1, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 1, tempDoublePixelsMapEx));
 
                         tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(NormBackheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 2, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 2, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 2, tempDoublePixelsMapEx));
 
                         tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetWaferIPD(NormBackheightmap,
-                            PixelSize, EdgeExclusion, ISShapeCalibration, 3, Wafer_Density, Wafer_Weight, Wafer_Radius, 2.33, 53.0, 10.0);
+                            PixelSize, EdgeExclusion, ISShapeCalibration, 3, coeffA, coeffB, coeffC, Wafer_Density, Wafer_Weight, Wafer_Radius);
 
                         maptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 3, tempDoublePixelsMapEx));
                     }
