@@ -130,6 +130,35 @@ namespace MELTETIX.CalculateCore.Tests
             Assert.Equal(0, thickness.MinimumWaferThickness);
         }
 
+        [Fact]
+        public void ShapeCalibrationRunsWhenSwitchedOn()
+        {
+            // The reference is twice the normalized bowl, so k = 0.5 and, with coeff = k, the
+            // calibrated maps are flat.
+            DoublePixelsMapEx bowl = Map((x, y) => 0.005 * (x * x + y * y));
+            DoublePixelsMapEx reference = CalculateCoreClass.Instance.DoNormalization(bowl);
+            reference.mapData = reference.mapData.Select(v => v == double.MaxValue ? v : 2 * v).ToArray();
+            string file = Path.Combine(Environment.CurrentDirectory, "ShapeCalibration.wfm");
+            FileHelper.SaveWfmFile_DPX(reference, file);
+            (AnalyzeCore.ISShapeCalibration, AnalyzeCore.coeffA, AnalyzeCore.coeffB, AnalyzeCore.coeffC) = (true, 0, 1, 0);
+            try
+            {
+                MetrologyTest test = Test("Shape", new[] { Metric("Bow", "TRUE", null, P("BestFit", "TRUE")) });
+                WholeWaferMetricsEx cache = new WholeWaferMetricsEx();
+                ShapeResult shape = Core.GetShapeResult(bowl, null, Recipe(test), 53, ref cache);
+                IPDResults ipd = Core.GetIPDMapResult(bowl, null, Recipe(Test("InPlaneDisplacement", new GlobalMetric[0])), 53);
+
+                Assert.Equal(0.5, shape.coeff, 1e-6);
+                Assert.Equal(0, shape.BowBF, 1e-3);
+                Assert.Equal(0, ipd.Results[0].MagIPD3Sigma, 1e-3);
+            }
+            finally
+            {
+                (AnalyzeCore.ISShapeCalibration, AnalyzeCore.coeffA, AnalyzeCore.coeffB, AnalyzeCore.coeffC) = (false, 2.33, 2.33, 2.33);
+                File.Delete(file);
+            }
+        }
+
         private static ThicknessResult Thickness(string average, string minimum)
         {
             MetrologyTest test = Test("Thickness", new[] { Metric("AverageWaferThickness", average), Metric("MinimumWaferThickness", minimum), Metric("MaximumWaferThickness", "True"), Metric("CenterWaferThickness", "True") });
