@@ -15,13 +15,8 @@ namespace CLR_MELTETIXProc
         /// </summary>
         public void DoGetFlatnessmetrics(DoublePixelsMapEx map, ref WholeWaferMetricsEx m, double EdgeExclusion, ref int err)
         {
-            if (Fails(ref err, map)) return;
-            List<Pixel> pixels = Pixels(map, EdgeExclusion);
-            if (pixels.Count == 0)
-            {
-                err = 1;
-                return;
-            }
+            List<Pixel> pixels = Fails(ref err, map) ? null : PixelsOrFail(map, EdgeExclusion, ref err);
+            if (pixels == null) return;
             double min = pixels.Min(p => p.V), max = pixels.Max(p => p.V), mean = pixels.Average(p => p.V);
             double[] residuals = Residuals(pixels);
             m.TTV = max - min;
@@ -39,13 +34,8 @@ namespace CLR_MELTETIXProc
         /// </summary>
         public void DoGetShapeMetrics(DoublePixelsMapEx map, ref WholeWaferMetricsEx m, double EdgeExclusion, ref int err)
         {
-            if (Fails(ref err, map)) return;
-            List<Pixel> pixels = Pixels(map, EdgeExclusion);
-            if (pixels.Count == 0)
-            {
-                err = 1;
-                return;
-            }
+            List<Pixel> pixels = Fails(ref err, map) ? null : PixelsOrFail(map, EdgeExclusion, ref err);
+            if (pixels == null) return;
             double[] plane = FitPlane(pixels);
             double centre = Centre(map, Plane(plane, 0, 0));
             m.BowBf = (centre - Plane(plane, 0, 0)) / 1000.0;

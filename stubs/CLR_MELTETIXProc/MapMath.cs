@@ -99,6 +99,16 @@ namespace CLR_MELTETIXProc
         }
 
         /// <summary>
+        /// The pixels inside the edge exclusion; null, with err set to 1, when there are none.
+        /// </summary>
+        public static List<Pixel> PixelsOrFail(DoublePixelsMapEx map, double edgeExclusion, ref int err)
+        {
+            List<Pixel> pixels = Pixels(map, edgeExclusion);
+            err = pixels.Count == 0 ? 1 : 0;
+            return pixels.Count == 0 ? null : pixels;
+        }
+
+        /// <summary>
         /// A new map with the header of map and a new buffer of the same size.
         /// </summary>
         public static DoublePixelsMapEx Header(DoublePixelsMapEx map)
