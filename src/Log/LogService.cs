@@ -41,7 +41,7 @@ namespace MELTETIX.WGT.Log
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{type}] {message}";
             if (ex != null)
             {
-                line += " " + ex;
+                line += " " + ex.ToString().Replace(Environment.NewLine, " | ");
             }
             lock (_lock)
             {
