@@ -67,6 +67,25 @@ namespace MELTETIX.CalculateCore.Tests
             Assert.All(result.SectorFlatnessResults[0].SectorResult, s => Assert.Equal(0, s.BackZDD.Value));
         }
 
+        [Fact]
+        public void ZDDOfASaddleFollowsItsRadialCurvaturePerSector()
+        {
+            // The saddle's radial second derivative is 4·cos2θ nm/mm², ±2.55 over a 45° sector,
+            // at any pitch; the -90° rotation reverses its sign, and the back's sign is reversed.
+            Func<double, double, double> saddle = (x, y) => 0.002 * (x * x - y * y);
+            DoublePixelsMapEx front = Map(saddle, 500);
+            double[] expected = { -2.55, 2.55, 2.55, -2.55, -2.55, 2.55, 2.55, -2.55 };
+
+            SectorFlatnessResult sectors = Flatness(front, Map((x, y) => saddle(x, y) - 600 - 0.005 * y, 500), FlatnessTest()).SectorFlatnessResults[0];
+
+            Assert.All(Enumerable.Range(0, 8), i =>
+            {
+                Assert.Equal(expected[i], sectors.SectorResult[i].FrontZDD.Value, 0.3);
+                Assert.Equal(-expected[i], sectors.SectorResult[i].BackZDD.Value, 0.3);
+            });
+            Assert.Equal(2.55, CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(front, 5, 8, 2, 45)[0].ZDD_3, 0.3);
+        }
+
         [Theory]
         [InlineData("2,0.5", 2 * 0.96 + 0.5)]
         [InlineData("2", 0.96)]

@@ -141,6 +141,7 @@ namespace MELTETIX.CalculateCore.Tests
             AssertSurface(core.GetHeightMapForFirstTilt(a, 1), 0.005);
             AssertSurface(core.GetHeightMapForLastFewTilts(a, 1), 0.005);
             AssertSurface(core.GetHeightMapTwoWavelength(a, b, 1), 0.05);
+            AssertSurface(core.GetHeightMapTwoWavelength(b, a, 1), 0.05);
             Assert.All(Valid(core.GetAmplitudeMap(a, 1)), v => Assert.Equal(100, v, 1.0));
 
             DoublePixelsMapEx shrunk = core.GetHeightMap(a, 2);

@@ -34,7 +34,7 @@ namespace CLR_MELTETIXProc
 
         /// <summary>
         /// The wrapped phase difference of the two wavelengths, unwrapped, times Λ / (4π) with
-        /// Λ = λa·λb / |λa - λb|.
+        /// the signed Λ = λa·λb / (λb - λa), so the surface keeps the sign of either wavelength.
         /// </summary>
         public MELTETIXOutDataEx GetHeightMapTwoWavelength(IntensityFramesDataEx framesA, IntensityFramesDataEx framesB, int shrunkSize, ref int err)
         {
@@ -42,7 +42,7 @@ namespace CLR_MELTETIXProc
             Fit(framesA, shrunkSize, 0, framesA.Frames, out int dx, out int dy, out double[] phaseA, out double[] amplitudeA);
             Fit(framesB, shrunkSize, 0, framesB.Frames, out int dxB, out int dyB, out double[] phaseB, out double[] amplitudeB);
             double[] phase = phaseA.Select((a, i) => Wrap(a - phaseB[i])).ToArray();
-            double synthetic = framesA.Wavelength * framesB.Wavelength / Math.Abs(framesA.Wavelength - framesB.Wavelength);
+            double synthetic = framesA.Wavelength * framesB.Wavelength / (framesB.Wavelength - framesA.Wavelength);
             return Output(framesA, shrunkSize, dx, dy, Unwrap(phase, dx, dy).Select(p => p * synthetic / (4 * Math.PI)).ToArray());
         }
 

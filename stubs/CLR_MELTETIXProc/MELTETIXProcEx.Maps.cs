@@ -299,7 +299,8 @@ namespace CLR_MELTETIXProc
         }
 
         /// <summary>
-        /// Resampled to the pitch (µm) by the nearest pixel.
+        /// Resampled to the pitch (µm) bilinearly, by the nearest pixel where one of the four around
+        /// a point is invalid.
         /// </summary>
         private static DoublePixelsMapEx Resample(DoublePixelsMapEx map, double pitch)
         {
@@ -316,9 +317,8 @@ namespace CLR_MELTETIXProc
             {
                 for (int c = 0; c < nx; c++)
                 {
-                    int row = Math.Min((int)Math.Round(r * fy), (int)map.sizeY - 1);
-                    int col = Math.Min((int)Math.Round(c * fx), (int)map.sizeX - 1);
-                    outMap.mapData[r * nx + c] = map.mapData[row * (int)map.sizeX + col];
+                    double x = X(outMap, c), y = Y(outMap, r), v = Bilinear(map, x, y);
+                    outMap.mapData[r * nx + c] = v != Invalid ? v : Sample(map, x, y);
                 }
             }
             return outMap;

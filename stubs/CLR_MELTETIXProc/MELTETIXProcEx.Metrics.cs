@@ -164,18 +164,17 @@ namespace CLR_MELTETIXProc
             if (Fails(ref err, map)) return null;
             double outer = map.radius - EdgeExclusion;
             List<Pixel>[] split = Sectors(Pixels(map, NoEdgeExclusion), sectors);
-            return split.Select(sector =>
+            return split.Select((sector, i) =>
             {
                 List<Pixel> ring = sector.Where(p => Math.Sqrt(p.X * p.X + p.Y * p.Y) is double r && r <= outer && r >= outer - radialSize).ToList();
                 double[] residuals = Residuals(ring);
-                double? h0 = Profile(sector, zddRadius - 1), h1 = Profile(sector, zddRadius), h2 = Profile(sector, zddRadius + 1);
                 return new WaferEdgeSiteInfoExEx
                 {
                     ESBIR = Range(ring.Select(p => p.V)),
                     ESFQR = Range(residuals),
                     ESBID = LargestFromMean(ring),
                     ESFQD = LargestMagnitude(residuals),
-                    ZDD_3 = h0.HasValue && h1.HasValue && h2.HasValue ? (h2.Value - 2 * h1.Value + h0.Value) * 1000.0 : 0
+                    ZDD_3 = Zdd(map, i, sectors, zddRadius)
                 };
             }).ToArray();
         }
@@ -206,12 +205,21 @@ namespace CLR_MELTETIXProc
         }
 
         /// <summary>
-        /// The mean height of the pixels within ±0.5 mm of radius r, null where there are none.
+        /// The second difference (nm/mm²) of sector i's mean radial profile at r - 1, r and r + 1 mm,
+        /// interpolated along rays in 0.5° steps from the sector's start + 0.25°, over the rays where
+        /// all three points interpolate; 0 where none does.
         /// </summary>
-        private static double? Profile(List<Pixel> sector, double r)
+        private static double Zdd(DoublePixelsMapEx map, int i, int sectors, double r)
         {
-            List<double> values = sector.Where(p => Math.Abs(Math.Sqrt(p.X * p.X + p.Y * p.Y) - r) <= 0.5).Select(p => p.V).ToList();
-            return values.Count > 0 ? values.Average() : null;
+            double width = 360.0 / sectors;
+            List<double[]> rays = new List<double[]>();
+            for (double a = i * width + 0.25; a < (i + 1) * width; a += 0.5)
+            {
+                double t = a * Math.PI / 180.0;
+                double[] h = new[] { r - 1, r, r + 1 }.Select(d => Bilinear(map, d * Math.Cos(t), d * Math.Sin(t))).ToArray();
+                if (!h.Contains(Invalid)) rays.Add(h);
+            }
+            return rays.Count == 0 ? 0 : (rays.Average(h => h[2]) - 2 * rays.Average(h => h[1]) + rays.Average(h => h[0])) * 1000.0;
         }
 
         /// <summary>

@@ -166,6 +166,20 @@ namespace CLR_MELTETIXProc
         }
 
         /// <summary>
+        /// The value at (x, y) mm interpolated bilinearly from the four pixels around it; Invalid
+        /// where one of them is invalid or off the map.
+        /// </summary>
+        public static double Bilinear(DoublePixelsMapEx map, double x, double y)
+        {
+            double col = map.cowX + x * 1000.0 / map.scaleX, row = map.cowY + y * 1000.0 / map.scaleY;
+            int c = (int)Math.Floor(col), r = (int)Math.Floor(row);
+            double fc = col - c, fr = row - r;
+            double v00 = At(map, r, c), v01 = At(map, r, c + 1), v10 = At(map, r + 1, c), v11 = At(map, r + 1, c + 1);
+            if (v00 == Invalid || v01 == Invalid || v10 == Invalid || v11 == Invalid) return Invalid;
+            return (v00 * (1 - fc) + v01 * fc) * (1 - fr) + (v10 * (1 - fc) + v11 * fc) * fr;
+        }
+
+        /// <summary>
         /// The value at the wafer centre, or fallback where that pixel is invalid.
         /// </summary>
         public static double Centre(DoublePixelsMapEx map, double fallback)
