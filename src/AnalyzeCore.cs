@@ -1283,8 +1283,8 @@ namespace MELTETIX.CalculateCore
                     CLR_MELTETIXProc.DoublePixelsMapEx NormBackheightmap = CalculateCoreClass.Instance.DoNormalization(heightmapbackDoublePixel);
 
                     // Pre results are produced only when the "Pre" metric is present and parses as
-                    // a boolean. A missing Pre metric throws NullReferenceException.
-                    if (bool.Parse(lscmt.GlobalMetrics.FirstOrDefault(x => x.Name == "Pre").Value))
+                    // a boolean.
+                    if (lscmt.GlobalMetrics.Any(x => x.Name == "Pre") && bool.Parse(lscmt.GlobalMetrics.First(x => x.Name == "Pre").Value))
                     {
                         MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Debug, "Enter into GetLSCMapResultForPre");
 
@@ -2215,7 +2215,8 @@ namespace MELTETIX.CalculateCore
 
         /// <summary>
         /// Builds one grid's NT result. result1 fills the plain site fields and result2 fills the
-        /// "2" fields. Both arrays must be aligned and at least as long as result1.
+        /// "2" fields. Both arrays must be aligned and at least as long as result1. Every site value
+        /// takes the recipe correction of gm.
         /// </summary>
         private void GetSiteNTResult(SiteMetrics cartisangrid,
             CLR_MELTETIXProc.WaferSiteStatsEx[] result1,
@@ -2236,17 +2237,17 @@ namespace MELTETIX.CalculateCore
                     Row = (int)result1[i].RowNo,
                     Column = (int)result1[i].ColNo,
 
-                    SiteMin = result1[i].Min,
-                    SiteMax = result1[i].Max,
-                    SiteMean = result1[i].Mean,
-                    SitePV = result1[i].PV,
-                    SiteSigma = result1[i].Sigma,
+                    SiteMin = DoFormula(gm, result1[i].Min),
+                    SiteMax = DoFormula(gm, result1[i].Max),
+                    SiteMean = DoFormula(gm, result1[i].Mean),
+                    SitePV = DoFormula(gm, result1[i].PV),
+                    SiteSigma = DoFormula(gm, result1[i].Sigma),
 
-                    SiteMin2 = result2[i].Min,
-                    SiteMax2 = result2[i].Max,
-                    SiteMean2 = result2[i].Mean,
-                    SitePV2 = result2[i].PV,
-                    SiteSigma2 = result2[i].Sigma
+                    SiteMin2 = DoFormula(gm, result2[i].Min),
+                    SiteMax2 = DoFormula(gm, result2[i].Max),
+                    SiteMean2 = DoFormula(gm, result2[i].Mean),
+                    SitePV2 = DoFormula(gm, result2[i].PV),
+                    SiteSigma2 = DoFormula(gm, result2[i].Sigma)
                 });
 
             }

@@ -168,10 +168,9 @@ namespace MELTETIX.CalculateCore
             {
                 CLR_MELTETIXProc.MELTETIXProcEx meltetixEX = new CLR_MELTETIXProc.MELTETIXProcEx();
                 int ErrorCode = 0;
-                // The reference map is read from the current working directory, not from the
-                // executable's folder. Launching the process from another directory makes the read
-                // fail, and the method then falls back to InMap.
-                string path = System.IO.Path.Combine(Environment.CurrentDirectory, "ShapeCalibration.wfm");
+                // The reference map is read from the executable's folder. When it is missing the
+                // read fails, and the method then falls back to InMap.
+                string path = System.IO.Path.Combine(AppContext.BaseDirectory, "ShapeCalibration.wfm");
                 CLR_MELTETIXProc.DoublePixelsMapEx DataMap = ReadWfmfile(path);
                 CLR_MELTETIXProc.DoublePixelsMapEx outmap = meltetixEX.DoShapeCalibration(InMap, DataMap, edgeexclusion, coeffA, coeffB, coeffC, ref coeff, ref ErrorCode);
                 WGT.Log.LogService.Instance.AddLog(WGT.Log.eLogType.Normal, $"DoShapeCalibration(coeff:{coeff} ref {ErrorCode})");

@@ -164,7 +164,7 @@ namespace MELTETIX.CalculateCore
             // dMapTonMap must run before the header is marshalled, because it overwrites
             // fileHeader.ZScale with the scale it picks.
             dMapTonMap(oData.mapData, ref pnMap, BufSize, ref fileHeader.ZScale);
-            FileStream wfile = new FileStream(filename, FileMode.Create, FileAccess.Write);
+            using FileStream wfile = new FileStream(filename, FileMode.Create, FileAccess.Write);
             int iSize = Marshal.SizeOf(fileHeader);
             byte[] aBufbyte = new byte[iSize];
             IntPtr pH = Marshal.AllocHGlobal(iSize);
@@ -203,13 +203,12 @@ namespace MELTETIX.CalculateCore
                     count++;
                 }
             }
-            // This covers a map with no valid pixels as well as a flat one. With none valid,
-            // maxValue stays double.MinValue, and its cast to int is not a defined height.
-            if (maxValue <= minValue)
+            // This covers a map with no valid pixels as well as a flat one at zero. With none
+            // valid, maxValue stays double.MinValue, and its cast to int is not a defined height.
+            // A flat map at any other height takes the scaled branch below.
+            if (maxValue < minValue || (maxValue == 0.0 && minValue == 0.0))
             {
                 double tt = maxValue;
-                // For a flat map scale stays 1.0, so the height is kept only as a truncated
-                // integer.
                 for (int i = 0; i < BufSize; i++) pnMap[i] = pdMap[i] != double.MaxValue ? (int)tt : int.MaxValue;
             }
             else

@@ -157,7 +157,7 @@ namespace MELTETIX.CalculateCore.Tests
             DoublePixelsMapEx bowl = Map((x, y) => 0.005 * (x * x + y * y));
             DoublePixelsMapEx reference = CalculateCoreClass.Instance.DoNormalization(bowl);
             reference.mapData = reference.mapData.Select(v => v == double.MaxValue ? v : 2 * v).ToArray();
-            string file = Path.Combine(Environment.CurrentDirectory, "ShapeCalibration.wfm");
+            string file = Path.Combine(AppContext.BaseDirectory, "ShapeCalibration.wfm");
             FileHelper.SaveWfmFile_DPX(reference, file);
             (AnalyzeCore.ISShapeCalibration, AnalyzeCore.coeffA, AnalyzeCore.coeffB, AnalyzeCore.coeffC) = (true, 0, 1, 0);
             try
@@ -275,6 +275,7 @@ namespace MELTETIX.CalculateCore.Tests
                 Assert.Equal(0.02 * Math.Sqrt(2), r.Pre.Pre_MagLSCMean, 1e-9);
                 Assert.Equal(2 * Stoney(2), r.Pre.Pre_StressYMean, 1e-6);
             });
+            Assert.Empty(Core.GetLSCMapResultForPre(Sphere, Sphere, Recipe(Test("LocalShapeCurvature", new[] { Metric("Stress", "True") })), 53, 2).Results);
         }
 
         [Fact]
@@ -283,9 +284,10 @@ namespace MELTETIX.CalculateCore.Tests
             // A gentle bowl on both sides; the front also carries a 0.2 µm bump 1 mm wide.
             DoublePixelsMapEx front = Map((x, y) => 0.0001 * (x * x + y * y) + 0.2 * Math.Exp(-((x - 25) * (x - 25) + (y + 5) * (y + 5)) / 2));
             DoublePixelsMapEx back = Map((x, y) => 0.0001 * (x * x + y * y));
-            MetrologyTest test = Test("Nanotopography", new[] { Metric("CutOff", "5"), Metric("THA", "True"), Metric("THAValue", "99"), Metric("SampleWindowSize", "2"), Metric("SampleWindowType", "Square") }, Sites("CartesianSite", "Grid10", "PV"));
+            Func<string, MetrologyTest> test = kxaddb => Test("Nanotopography", new[] { Metric("CutOff", "5", kxaddb), Metric("THA", "True"), Metric("THAValue", "99"), Metric("SampleWindowSize", "2"), Metric("SampleWindowType", "Square") }, Sites("CartesianSite", "Grid10", "PV"));
 
-            NTResults results = Core.GetNTMapResult(front, back, Recipe(test), 100);
+            NTResults results = Core.GetNTMapResult(front, back, Recipe(test(null)), 100);
+            NTResults corrected = Core.GetNTMapResult(front, back, Recipe(test("2,0.1")), 100);
 
             NTResult frontResult = results.Results.Single(r => r.WaferType == "Front");
             NTResult backResult = results.Results.Single(r => r.WaferType == "Back");
@@ -294,6 +296,7 @@ namespace MELTETIX.CalculateCore.Tests
             Assert.InRange(backResult.THA, 0, 0.02);
             CartesianGridNTResult frontSites = Assert.Single(frontResult.SiteNTResults);
             Assert.InRange(frontSites.PV.Max, 0.1, 0.25);
+            Assert.Equal(2 * frontSites.PV.Max + 0.1, corrected.Results[0].SiteNTResults[0].PV.Max, 1e-9);
             Assert.InRange(Assert.Single(backResult.SiteNTResults).PV.Max, 0, 0.03);
         }
     }

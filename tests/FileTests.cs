@@ -33,11 +33,11 @@ namespace MELTETIX.CalculateCore.Tests
         }
 
         [Fact]
-        public void ShapeCalibrationReadsItsReferenceFromTheWorkingFolder()
+        public void ShapeCalibrationReadsItsReferenceFromTheProgramFolder()
         {
             DoublePixelsMapEx reference = Map((x, y) => 0.001 * x * y);
             DoublePixelsMapEx map = Map((x, y) => 0.003 * x * y);
-            string file = Path.Combine(Environment.CurrentDirectory, "ShapeCalibration.wfm");
+            string file = Path.Combine(AppContext.BaseDirectory, "ShapeCalibration.wfm");
             FileHelper.SaveWfmFile_DPX(reference, file);
             double coeff = 0;
 
