@@ -840,16 +840,16 @@ namespace MELTETIX.CalculateCore
                         ipd3sigma = 0.0;
                         ipdmean = 0.0;
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.XIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.XIPD3Sigma = ipd3sigma;
                         result.XIPD3Sigma = DoFormula(globalMetricIPD, result.XIPD3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.YIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.YIPD3Sigma = ipd3sigma;
                         result.YIPD3Sigma = DoFormula(globalMetricIPD, result.YIPD3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.MagIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.MagIPD3Sigma = ipd3sigma;
                         result.MagIPD3Sigma = DoFormula(globalMetricIPD, result.MagIPD3Sigma);
 
                         var site_ipd_metrics = ipdmt.SiteMetrics.Where(x => x.Type == "CartesianSite");
@@ -890,16 +890,16 @@ namespace MELTETIX.CalculateCore
                         ipd3sigma = 0.0;
                         ipdmean = 0.0;
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.XIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.XIPD3Sigma = ipd3sigma;
                         result.XIPD3Sigma = DoFormula(globalMetricIPD, result.XIPD3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.YIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.YIPD3Sigma = ipd3sigma;
                         result.YIPD3Sigma = DoFormula(globalMetricIPD, result.YIPD3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipdmean, out ipd3sigma);
-                        result.MagIPD3Sigma = ipdmean;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(maptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
+                        result.MagIPD3Sigma = ipd3sigma;
                         result.MagIPD3Sigma = DoFormula(globalMetricIPD, result.MagIPD3Sigma);
 
                         var site_ipd_metrics = ipdmt.SiteMetrics.Where(x => x.Type == "CartesianSite");
@@ -1583,11 +1583,11 @@ namespace MELTETIX.CalculateCore
                     {
 
                     }
-                    double THAEE = 95;
+                    double THAPercent = 95;
 
                     try
                     {
-                        THAEE = double.Parse(ntmt.GlobalMetrics.First(X => X.Name == "THAValue").Value) + 0.95;
+                        THAPercent = double.Parse(ntmt.GlobalMetrics.First(X => X.Name == "THAValue").Value) + 0.95;
                     }
                     catch
                     {
@@ -1618,9 +1618,9 @@ namespace MELTETIX.CalculateCore
                     }
                     // Per-site NT statistics use the correction of "CutOff", and the THA value
                     // uses the correction of "THA".
-                    var globalMetricTHA = ntmt.GlobalMetrics.FirstOrDefault(x => x.Name == "CutOff");
+                    var globalMetricCutOff = ntmt.GlobalMetrics.FirstOrDefault(x => x.Name == "CutOff");
 
-                    var globalMetricZDD = ntmt.GlobalMetrics.FirstOrDefault(x => x.Name == "THA");
+                    var globalMetricTHA = ntmt.GlobalMetrics.FirstOrDefault(x => x.Name == "THA");
 
                     if (frontheightmap != null)
                     {
@@ -1642,8 +1642,8 @@ namespace MELTETIX.CalculateCore
 
                         MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Warning, "DoGetTHAMap  Successed");
 
-                        result.THA = CalculateCoreClass.Instance.GetTHA(pOutMapTHA, ntha, 0, samplewindowsize, THAEE, samplewindowtype);
-                        result.THA = DoFormula(globalMetricZDD, result.THA);
+                        result.THA = CalculateCoreClass.Instance.GetTHA(pOutMapTHA, ntha, 0, samplewindowsize, THAPercent, samplewindowtype);
+                        result.THA = DoFormula(globalMetricTHA, result.THA);
                         // THA2 starts as the corrected THA and changes only in the branch below.
                         result.THA2 = result.THA;
 
@@ -1683,9 +1683,9 @@ namespace MELTETIX.CalculateCore
                             int SizeYmm = (int)cartgrid.Height;
 
                             // The last argument passes zero edge exclusion to the site split.
-                            var pfres = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTTemp, SizeXmm, SizeYmm, 0);
-                            var presT = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNT, SizeXmm, SizeYmm, 0);
-                            GetSiteNTResult(cartisangrid, pfres, presT, globalMetricTHA, ref result);
+                            var ntSites = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTTemp, SizeXmm, SizeYmm, 0);
+                            var filteredNtSites = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNT, SizeXmm, SizeYmm, 0);
+                            GetSiteNTResult(cartisangrid, ntSites, filteredNtSites, globalMetricCutOff, ref result);
                         }
                         #endregion
                         results.Results.Add(result);
@@ -1708,8 +1708,8 @@ namespace MELTETIX.CalculateCore
                             PixelSize);
 
                         MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Warning, "DoGetTHAMap  Successed");
-                        result.THA = CalculateCoreClass.Instance.GetTHA(pOutMapTHABack, ntha, 0, samplewindowsize, THAEE, samplewindowtype);
-                        result.THA = DoFormula(globalMetricZDD, result.THA);
+                        result.THA = CalculateCoreClass.Instance.GetTHA(pOutMapTHABack, ntha, 0, samplewindowsize, THAPercent, samplewindowtype);
+                        result.THA = DoFormula(globalMetricTHA, result.THA);
                         result.THA2 = result.THA;
 
 
@@ -1743,9 +1743,9 @@ namespace MELTETIX.CalculateCore
                             int SizeXmm = (int)cartgrid.Width;
                             int SizeYmm = (int)cartgrid.Height;
 
-                            var pfres = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTBackTemp, SizeXmm, SizeYmm, 0);
-                            var presT = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTBack, SizeXmm, SizeYmm, 0);
-                            GetSiteNTResult(cartisangrid, pfres, presT, globalMetricTHA, ref result);
+                            var ntSites = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTBackTemp, SizeXmm, SizeYmm, 0);
+                            var filteredNtSites = CalculateCoreClass.Instance.DoGetNTMapSites(pOutMapNTBack, SizeXmm, SizeYmm, 0);
+                            GetSiteNTResult(cartisangrid, ntSites, filteredNtSites, globalMetricCutOff, ref result);
                         }
                         #endregion
 
