@@ -1077,8 +1077,8 @@ namespace MELTETIX.CalculateCore
                     // All LSC and stress values use the correction of the "YLSCMean" metric.
                     var globalMetricLSC = lscmt.GlobalMetrics.FirstOrDefault(x => x.Name == "YLSCMean");
 
-                    double ipd3sigma = 0.0;
-                    double ipdmean = 0.0;
+                    double threeSigma = 0.0;
+                    double mean = 0.0;
 
 
                     if (NormFrontheightmap != null)
@@ -1089,49 +1089,49 @@ namespace MELTETIX.CalculateCore
                             SiteLSCResults = new List<CartesianGridLSCResult>()
                         };
 
-                        ipd3sigma = 0.0;
-                        ipdmean = 0.0;
+                        threeSigma = 0.0;
+                        mean = 0.0;
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.XLSCMean = ipdmean;
-                        result.XLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.XLSCMean = mean;
+                        result.XLSC3Sigma = threeSigma;
                         result.XLSCMean = DoFormula(globalMetricLSC, result.XLSCMean);
                         result.XLSC3Sigma = DoFormula(globalMetricLSC, result.XLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.YLSCMean = ipdmean;
-                        result.YLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.YLSCMean = mean;
+                        result.YLSC3Sigma = threeSigma;
                         result.YLSCMean = DoFormula(globalMetricLSC, result.YLSCMean);
                         result.YLSC3Sigma = DoFormula(globalMetricLSC, result.YLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.MeanLSCMean = ipdmean;
-                        result.MeanLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.MeanLSCMean = mean;
+                        result.MeanLSC3Sigma = threeSigma;
                         result.MeanLSCMean = DoFormula(globalMetricLSC, result.MeanLSCMean);
                         result.MeanLSC3Sigma = DoFormula(globalMetricLSC, result.MeanLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.MagLSCMean = ipdmean;
-                        result.MagLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.MagLSCMean = mean;
+                        result.MagLSC3Sigma = threeSigma;
                         result.MagLSCMean = DoFormula(globalMetricLSC, result.MagLSCMean);
                         result.MagLSC3Sigma = DoFormula(globalMetricLSC, result.MagLSC3Sigma);
 
                         if (iscalstress && _filmthickness > 0.0)
                         {
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressXMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressXMean = mean;
                             result.StressXMean = DoFormula(globalMetricLSC, result.StressXMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressYMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressYMean = mean;
                             result.StressYMean = DoFormula(globalMetricLSC, result.StressYMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressMeanMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressMeanMean = mean;
                             result.StressMeanMean = DoFormula(globalMetricLSC, result.StressMeanMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressMagMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressMagMean = mean;
                             result.StressMagMean = DoFormula(globalMetricLSC, result.StressMagMean);
                         }
 
@@ -1166,49 +1166,49 @@ namespace MELTETIX.CalculateCore
                             SiteLSCResults = new List<CartesianGridLSCResult>()
                         };
 
-                        ipd3sigma = 0.0;
-                        ipdmean = 0.0;
+                        threeSigma = 0.0;
+                        mean = 0.0;
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.XLSCMean = ipdmean;
-                        result.XLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.XLSCMean = mean;
+                        result.XLSC3Sigma = threeSigma;
                         result.XLSCMean = DoFormula(globalMetricLSC, result.XLSCMean);
                         result.XLSC3Sigma = DoFormula(globalMetricLSC, result.XLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.YLSCMean = ipdmean;
-                        result.YLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.YLSCMean = mean;
+                        result.YLSC3Sigma = threeSigma;
                         result.YLSCMean = DoFormula(globalMetricLSC, result.YLSCMean);
                         result.YLSC3Sigma = DoFormula(globalMetricLSC, result.YLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.MeanLSCMean = ipdmean;
-                        result.MeanLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.MeanLSCMean = mean;
+                        result.MeanLSC3Sigma = threeSigma;
                         result.MeanLSCMean = DoFormula(globalMetricLSC, result.MeanLSCMean);
                         result.MeanLSC3Sigma = DoFormula(globalMetricLSC, result.MeanLSC3Sigma);
 
-                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                        result.MagLSCMean = ipdmean;
-                        result.MagLSC3Sigma = ipd3sigma;
+                        CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                        result.MagLSCMean = mean;
+                        result.MagLSC3Sigma = threeSigma;
                         result.MagLSCMean = DoFormula(globalMetricLSC, result.MagLSCMean);
                         result.MagLSC3Sigma = DoFormula(globalMetricLSC, result.MagLSC3Sigma);
 
                         if (iscalstress && _filmthickness > 0.0)
                         {
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressXMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressXMean = mean;
                             result.StressXMean = DoFormula(globalMetricLSC, result.StressXMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressYMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressYMean = mean;
                             result.StressYMean = DoFormula(globalMetricLSC, result.StressYMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressMeanMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressMeanMean = mean;
                             result.StressMeanMean = DoFormula(globalMetricLSC, result.StressMeanMean);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.StressMagMean = ipdmean;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.StressMagMean = mean;
                             result.StressMagMean = DoFormula(globalMetricLSC, result.StressMagMean);
                         }
 
@@ -1312,28 +1312,28 @@ namespace MELTETIX.CalculateCore
 
                         // Unlike GetLSCMapResult, this path always passes false here instead of
                         // ISShapeCalibration.
-                        bool _designPrealignment = false;
+                        bool _isShapeCalibration = false;
 
                         if (NormFrontheightmap != null)
                         {
                             MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Debug, "Enter into DoGetLSCMap");
                             CLR_MELTETIXProc.DoublePixelsMapEx tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormFrontheightmap, 1,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 1, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormFrontheightmap, 2,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 2, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormFrontheightmap, 3,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 3, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormFrontheightmap, 4,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Front", 4, tempDoublePixelsMapEx));
 
@@ -1354,22 +1354,22 @@ namespace MELTETIX.CalculateCore
                         {
                             MELTETIX.WGT.Log.LogService.Instance.AddLog(eLogType.Debug, "Enter into DoGetLSCMap");
                             CLR_MELTETIXProc.DoublePixelsMapEx tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormBackheightmap, 1,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 1, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormBackheightmap, 2,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 2, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormBackheightmap, 3,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 3, tempDoublePixelsMapEx));
 
                             tempDoublePixelsMapEx = CalculateCoreClass.Instance.DoGetLSCMap(NormBackheightmap, 4,
-                                PixelSize, EdgeExclusion, _designPrealignment, coeffA, coeffB, coeffC);
+                                PixelSize, EdgeExclusion, _isShapeCalibration, coeffA, coeffB, coeffC);
 
                             lscmaptemp.Add(new Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>("Back", 4, tempDoublePixelsMapEx));
 
@@ -1388,8 +1388,8 @@ namespace MELTETIX.CalculateCore
 
                         var globalMetricLSC = lscmt.GlobalMetrics.FirstOrDefault(x => x.Name == "YLSCMean");
 
-                        double ipd3sigma = 0.0;
-                        double ipdmean = 0.0;
+                        double threeSigma = 0.0;
+                        double mean = 0.0;
 
 
                         if (NormFrontheightmap != null)
@@ -1402,49 +1402,49 @@ namespace MELTETIX.CalculateCore
                                 Pre = new Pre()
                             };
 
-                            ipd3sigma = 0.0;
-                            ipdmean = 0.0;
+                            threeSigma = 0.0;
+                            mean = 0.0;
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_XLSCMean = ipdmean;
-                            result.Pre.Pre_XLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_XLSCMean = mean;
+                            result.Pre.Pre_XLSC3Sigma = threeSigma;
                             result.Pre.Pre_XLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_XLSCMean);
                             result.Pre.Pre_XLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_XLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_YLSCMean = ipdmean;
-                            result.Pre.Pre_YLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_YLSCMean = mean;
+                            result.Pre.Pre_YLSC3Sigma = threeSigma;
                             result.Pre.Pre_YLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_YLSCMean);
                             result.Pre.Pre_YLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_YLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_MeanLSCMean = ipdmean;
-                            result.Pre.Pre_MeanLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_MeanLSCMean = mean;
+                            result.Pre.Pre_MeanLSC3Sigma = threeSigma;
                             result.Pre.Pre_MeanLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_MeanLSCMean);
                             result.Pre.Pre_MeanLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_MeanLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_MagLSCMean = ipdmean;
-                            result.Pre.Pre_MagLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_MagLSCMean = mean;
+                            result.Pre.Pre_MagLSC3Sigma = threeSigma;
                             result.Pre.Pre_MagLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_MagLSCMean);
                             result.Pre.Pre_MagLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_MagLSC3Sigma);
 
                             if (iscalstress && _filmthickness > 0.0)
                             {
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressXMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressXMean = mean;
                                 result.Pre.Pre_StressXMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressXMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressYMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressYMean = mean;
                                 result.Pre.Pre_StressYMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressYMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressMeanMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressMeanMean = mean;
                                 result.Pre.Pre_StressMeanMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressMeanMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressMagMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Front" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressMagMean = mean;
                                 result.Pre.Pre_StressMagMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressMagMean);
                             }
 
@@ -1459,49 +1459,49 @@ namespace MELTETIX.CalculateCore
                                 Pre = new Pre()
                             };
 
-                            ipd3sigma = 0.0;
-                            ipdmean = 0.0;
+                            threeSigma = 0.0;
+                            mean = 0.0;
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_XLSCMean = ipdmean;
-                            result.Pre.Pre_XLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_XLSCMean = mean;
+                            result.Pre.Pre_XLSC3Sigma = threeSigma;
                             result.Pre.Pre_XLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_XLSCMean);
                             result.Pre.Pre_XLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_XLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_YLSCMean = ipdmean;
-                            result.Pre.Pre_YLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_YLSCMean = mean;
+                            result.Pre.Pre_YLSC3Sigma = threeSigma;
                             result.Pre.Pre_YLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_YLSCMean);
                             result.Pre.Pre_YLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_YLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_MeanLSCMean = ipdmean;
-                            result.Pre.Pre_MeanLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_MeanLSCMean = mean;
+                            result.Pre.Pre_MeanLSC3Sigma = threeSigma;
                             result.Pre.Pre_MeanLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_MeanLSCMean);
                             result.Pre.Pre_MeanLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_MeanLSC3Sigma);
 
-                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                            result.Pre.Pre_MagLSCMean = ipdmean;
-                            result.Pre.Pre_MagLSC3Sigma = ipd3sigma;
+                            CalculateCoreClass.Instance.GetThreeSigmaMean(lscmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                            result.Pre.Pre_MagLSCMean = mean;
+                            result.Pre.Pre_MagLSC3Sigma = threeSigma;
                             result.Pre.Pre_MagLSCMean = DoFormula(globalMetricLSC, result.Pre.Pre_MagLSCMean);
                             result.Pre.Pre_MagLSC3Sigma = DoFormula(globalMetricLSC, result.Pre.Pre_MagLSC3Sigma);
 
                             if (iscalstress && _filmthickness > 0.0)
                             {
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressXMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 1).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressXMean = mean;
                                 result.Pre.Pre_StressXMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressXMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressYMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 2).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressYMean = mean;
                                 result.Pre.Pre_StressYMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressYMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressMeanMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 3).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressMeanMean = mean;
                                 result.Pre.Pre_StressMeanMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressMeanMean);
 
-                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out ipd3sigma, out ipdmean);
-                                result.Pre.Pre_StressMagMean = ipdmean;
+                                CalculateCoreClass.Instance.GetThreeSigmaMean(stressmaptemp.Find(x => x.Item1 == "Back" && x.Item2 == 4).Item3, EdgeExclusion, out threeSigma, out mean);
+                                result.Pre.Pre_StressMagMean = mean;
                                 result.Pre.Pre_StressMagMean = DoFormula(globalMetricLSC, result.Pre.Pre_StressMagMean);
                             }
 
