@@ -1844,26 +1844,26 @@ namespace MELTETIX.CalculateCore
         /// 获取Site的结果
         /// </summary>
         /// <param name="maptemp"></param>
-        /// <param name="mersuretype"></param>
+        /// <param name="wafertype"></param>
         /// <param name="SizeXmm"></param>
         /// <param name="SizeYmm"></param>
         /// <param name="EdgeExclusion"></param>
         /// <param name="cartisangrid"></param>
         /// <param name="gm"></param>
         /// <param name="sipdr"></param>
-        private void GetSiteIpd(List<Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>> maptemp, string mersuretype,
+        private void GetSiteIpd(List<Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>> maptemp, string wafertype,
             int SizeXmm, int SizeYmm, double EdgeExclusion, SiteMetrics cartisangrid, GlobalMetric gm, ref CartesianGridIPDResult sipdr)
         {
 
             // Each direction must be split into the same number of sites in the same order,
             // because cc2 and cc3 are indexed by cc1's positions.
-            var cc1 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 1).Item3,
+            var cc1 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 1).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
-            var cc2 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 2).Item3,
+            var cc2 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 2).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
-            var cc3 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 3).Item3,
+            var cc3 = CalculateCoreClass.Instance.DoGetIPDMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 3).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
             //SiteXIPD3Sigma  SiteXIPDMean SiteXIPDPV SiteYIPD3Sigma SiteYIPDMean SiteYIPDPV SiteMagIPD3Sigma SiteMagIPDMean SiteMagIPDPV
 
@@ -2002,28 +2002,28 @@ namespace MELTETIX.CalculateCore
         /// 获取Site的结果
         /// </summary>
         /// <param name="maptemp"></param>
-        /// <param name="mersuretype"></param>
+        /// <param name="wafertype"></param>
         /// <param name="SizeXmm"></param>
         /// <param name="SizeYmm"></param>
         /// <param name="EdgeExclusion"></param>
         /// <param name="cartisangrid"></param>
         /// <param name="gm"></param>
-        /// <param name="sipdr"></param>
-        private void GetSiteLSC(List<Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>> maptemp, string mersuretype,
-            int SizeXmm, int SizeYmm, double EdgeExclusion, SiteMetrics cartisangrid, GlobalMetric gm, ref CartesianGridLSCResult sipdr)
+        /// <param name="siteLSC"></param>
+        private void GetSiteLSC(List<Tuple<string, int, CLR_MELTETIXProc.DoublePixelsMapEx>> maptemp, string wafertype,
+            int SizeXmm, int SizeYmm, double EdgeExclusion, SiteMetrics cartisangrid, GlobalMetric gm, ref CartesianGridLSCResult siteLSC)
         {
             // All four LSC types must produce equally long, equally ordered site arrays, indexed
             // by cc1.
-            var cc1 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 1).Item3,
+            var cc1 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 1).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
-            var cc2 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 2).Item3,
+            var cc2 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 2).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
-            var cc3 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 3).Item3,
+            var cc3 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 3).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
-            var cc4 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == mersuretype && x.Item2 == 4).Item3,
+            var cc4 = CalculateCoreClass.Instance.DoGetLscMapSites(maptemp.Find(x => x.Item1 == wafertype && x.Item2 == 4).Item3,
                                                                                        SizeXmm, SizeYmm, EdgeExclusion);
 
             //SiteXLSCMean SiteXLSC3Sigma SiteXLSCPV SiteYLSCMean SiteYLSC3Sigma SiteYLSCPV SiteMeanLSCMean SiteMeanLSC3Sigma
@@ -2039,7 +2039,7 @@ namespace MELTETIX.CalculateCore
 
             for (int i = 0; i < cc1.Length; i++)
             {
-                sipdr.SiteResult.Add(new SiteLSCResult()
+                siteLSC.SiteResult.Add(new SiteLSCResult()
                 {
                     ID = (UInt32)cc1[i].SiteID,
                     SiteIndex = (i + 1),
@@ -2066,12 +2066,12 @@ namespace MELTETIX.CalculateCore
 
             double min22 = 0.0, max22 = 0.0, mean22 = 0.0, sigma22 = 0.0;
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteXLSCMean).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteXLSCMean).ToList()
             , out min22, out max22, out mean22, out sigma22);
 
             // PV of a grid statistic is Max - Min of the site values. For example, sites of 1, 4
             // and 2 give a PV of 3.
-            sipdr.XLSCMean = new GlobalStatistic()
+            siteLSC.XLSCMean = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2080,10 +2080,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteXLSC3Sigma).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteXLSC3Sigma).ToList()
            , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.XLSC3Sigma = new GlobalStatistic()
+            siteLSC.XLSC3Sigma = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2091,10 +2091,10 @@ namespace MELTETIX.CalculateCore
                 Sigma = sigma22,
                 PV = max22 - min22
             };
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteXLSCPV).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteXLSCPV).ToList()
            , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.XLSCPV = new GlobalStatistic()
+            siteLSC.XLSCPV = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2104,10 +2104,10 @@ namespace MELTETIX.CalculateCore
             };
 
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteYLSCMean).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteYLSCMean).ToList()
           , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.YLSCMean = new GlobalStatistic()
+            siteLSC.YLSCMean = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2116,10 +2116,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteYLSC3Sigma).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteYLSC3Sigma).ToList()
                , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.YLSC3Sigma = new GlobalStatistic()
+            siteLSC.YLSC3Sigma = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2128,10 +2128,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteYLSCPV).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteYLSCPV).ToList()
           , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.YLSCPV = new GlobalStatistic()
+            siteLSC.YLSCPV = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2140,10 +2140,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMeanLSCMean).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMeanLSCMean).ToList()
         , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MeanLSCMean = new GlobalStatistic()
+            siteLSC.MeanLSCMean = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2152,10 +2152,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMeanLSC3Sigma).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMeanLSC3Sigma).ToList()
           , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MeanLSC3Sigma = new GlobalStatistic()
+            siteLSC.MeanLSC3Sigma = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2164,10 +2164,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMeanLSCPV).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMeanLSCPV).ToList()
          , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MeanLSCPV = new GlobalStatistic()
+            siteLSC.MeanLSCPV = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2176,10 +2176,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMagLSCMean).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMagLSCMean).ToList()
      , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MagLSCMean = new GlobalStatistic()
+            siteLSC.MagLSCMean = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2188,10 +2188,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMagLSC3Sigma).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMagLSC3Sigma).ToList()
           , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MagLSC3Sigma = new GlobalStatistic()
+            siteLSC.MagLSC3Sigma = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
@@ -2200,10 +2200,10 @@ namespace MELTETIX.CalculateCore
                 PV = max22 - min22
             };
 
-            CalMinMaxMeanSigma(sipdr.SiteResult.Select(x => x.SiteMagLSCPV).ToList()
+            CalMinMaxMeanSigma(siteLSC.SiteResult.Select(x => x.SiteMagLSCPV).ToList()
          , out min22, out max22, out mean22, out sigma22);
 
-            sipdr.MagLSCPV = new GlobalStatistic()
+            siteLSC.MagLSCPV = new GlobalStatistic()
             {
                 Mean = mean22,
                 Min = min22,
