@@ -341,9 +341,9 @@ namespace MELTETIX.CalculateCore
 
                         // Edge sectors are computed three times: on the combined flatness map for
                         // the ES* values, and on the rotated front and back maps for the ZDD values.
-                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dres = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(flatnessheightMap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
-                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresf = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormFrontheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
-                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] dresb = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormBackheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
+                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] edgeSites = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(flatnessheightMap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
+                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] frontEdgeSites = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormFrontheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
+                        CLR_MELTETIXProc.WaferEdgeSiteInfoExEx[] backEdgeSites = CalculateCoreClass.Instance.DoGetEdgeSiteMetrics(NormBackheightmap, polorgrid_.RadialSize, tempSiteCount, EdgeExclusion, zddLimit);
 
                         SectorFlatnessResult sectorFlatnessResult = new SectorFlatnessResult()
                         {
@@ -355,24 +355,24 @@ namespace MELTETIX.CalculateCore
                         // 90 and so on up to 315 degrees.
                         double subAngle = (360.0 / polorgrid_.SiteCount);
 
-                        // The sector count comes from dres. The front and back arrays, when
+                        // The sector count comes from edgeSites. The front and back arrays, when
                         // present, must be at least that long.
-                        for (int i = 0; i < dres.Length; i++)
+                        for (int i = 0; i < edgeSites.Length; i++)
                         {
                             // A side whose edge-site result is null reports a ZDD of 0 for every
                             // sector.
-                            double z1 = 0, z2 = 0;
+                            double backZDD = 0, frontZDD = 0;
 
-                            if (dresf != null)
+                            if (frontEdgeSites != null)
                             {
-                                z2 = dresf[i].ZDD_3;
+                                frontZDD = frontEdgeSites[i].ZDD_3;
                             }
 
-                            if (dresb != null)
+                            if (backEdgeSites != null)
                             {
                                 // The back ZDD sign is inverted so it is reported in the same
                                 // direction as the front.
-                                z1 = dresb[i].ZDD_3 * -1.0;
+                                backZDD = backEdgeSites[i].ZDD_3 * -1.0;
                                 LogService.Instance.AddLog(eLogType.Warning, "ZDD_3 * -1.0");
                             }
 
@@ -380,12 +380,12 @@ namespace MELTETIX.CalculateCore
                             {
                                 ID = (UInt32)i + 1,
                                 Angle = subAngle * i,
-                                ESFQR = dres[i].ESFQR,
-                                ESFQD = dres[i].ESFQD,
-                                ESBIR = dres[i].ESBIR,
-                                ESBID = dres[i].ESBID,
-                                FrontZDD = z2,
-                                BackZDD = z1,
+                                ESFQR = edgeSites[i].ESFQR,
+                                ESFQD = edgeSites[i].ESFQD,
+                                ESBIR = edgeSites[i].ESBIR,
+                                ESBID = edgeSites[i].ESBID,
+                                FrontZDD = frontZDD,
+                                BackZDD = backZDD,
                                 IsValueOutOfRange = false
                             });
 
@@ -701,7 +701,7 @@ namespace MELTETIX.CalculateCore
 
 
                     // All four thickness values share the AverageWaferThickness correction.
-                    var globalMetricTTV = thicknessmt.GlobalMetrics.FirstOrDefault(x => x.Name == "AverageWaferThickness");
+                    var globalMetricThickness = thicknessmt.GlobalMetrics.FirstOrDefault(x => x.Name == "AverageWaferThickness");
                     // Each thickness flag uses First and bool.Parse, so the recipe must contain
                     // all four metrics with "True" or "False" values, or the whole result fails.
                     if (bool.Parse(thicknessmt.GlobalMetrics.First(x => x.Name == "AverageWaferThickness").Value))
@@ -709,25 +709,25 @@ namespace MELTETIX.CalculateCore
                         // Thickness values from the native metrics are multiplied by 1000 before
                         // correction.
                         result.AverageWaferThickness = cache.AvgThk * 1000;
-                        result.AverageWaferThickness = DoFormula(globalMetricTTV, result.AverageWaferThickness);
+                        result.AverageWaferThickness = DoFormula(globalMetricThickness, result.AverageWaferThickness);
                     }
 
                     if (bool.Parse(thicknessmt.GlobalMetrics.First(x => x.Name == "MinimumWaferThickness").Value))
                     {
                         result.MinimumWaferThickness = cache.MinThk * 1000;
-                        result.MinimumWaferThickness = DoFormula(globalMetricTTV, result.MinimumWaferThickness);
+                        result.MinimumWaferThickness = DoFormula(globalMetricThickness, result.MinimumWaferThickness);
                     }
 
                     if (bool.Parse(thicknessmt.GlobalMetrics.First(x => x.Name == "MaximumWaferThickness").Value))
                     {
                         result.MaximumWaferThickness = cache.MaxThk * 1000;
-                        result.MaximumWaferThickness = DoFormula(globalMetricTTV, result.MaximumWaferThickness);
+                        result.MaximumWaferThickness = DoFormula(globalMetricThickness, result.MaximumWaferThickness);
                     }
 
                     if (bool.Parse(thicknessmt.GlobalMetrics.First(x => x.Name == "CenterWaferThickness").Value))
                     {
                         result.CenterWaferThickness = cache.CtrThk * 1000;
-                        result.CenterWaferThickness = DoFormula(globalMetricTTV, result.CenterWaferThickness);
+                        result.CenterWaferThickness = DoFormula(globalMetricThickness, result.CenterWaferThickness);
                     }                    
                 }
 
