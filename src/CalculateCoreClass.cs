@@ -12,18 +12,18 @@ namespace MELTETIX.CalculateCore
     /// </summary>
     public class CalculateCoreClass
     {
-        private static CalculateCoreClass _CalWaferResult = null;
+        private static CalculateCoreClass _CalculateCoreClass = null;
         public static CalculateCoreClass Instance
         {
             get
             {
                 // This lazy creation is not guarded by a lock, so two threads making the first
                 // call at the same time could each construct an instance.
-                if (_CalWaferResult == null)
+                if (_CalculateCoreClass == null)
                 {
-                    _CalWaferResult = new CalculateCoreClass();
+                    _CalculateCoreClass = new CalculateCoreClass();
                 }
-                return _CalWaferResult;
+                return _CalculateCoreClass;
             }
         }
 
@@ -306,11 +306,9 @@ namespace MELTETIX.CalculateCore
         public CLR_MELTETIXProc.DoublePixelsMapEx DoGetNTMap(CLR_MELTETIXProc.DoublePixelsMapEx InMap, double cutoff, double edgeexclusion,double pixelsize)
         {
             CLR_MELTETIXProc.MELTETIXProcEx meltetixEX = new CLR_MELTETIXProc.MELTETIXProcEx();
-            CLR_MELTETIXProc.DoublePixelsMapEx ntmap = InMap;
             // Pixel repair runs before high-pass filtering, so the filter works on the repaired
-            // map; the initial assignment of ntmap to InMap is overwritten by this line. The log
-            // text records different arguments from the ones actually passed.
-            ntmap = meltetixEX.DoPixelRepair(InMap, edgeexclusion, 5);
+            // map. The log text records different arguments from the ones actually passed.
+            CLR_MELTETIXProc.DoublePixelsMapEx ntmap = meltetixEX.DoPixelRepair(InMap, edgeexclusion, 5);
             WGT.Log.LogService.Instance.AddLog(WGT.Log.eLogType.Normal, $"DoPixelRepair(InMap, 2, 2)");
             CLR_MELTETIXProc.DoublePixelsMapEx outMap = new CLR_MELTETIXProc.DoublePixelsMapEx();
             int DErrCode = 0;

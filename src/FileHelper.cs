@@ -208,8 +208,7 @@ namespace MELTETIX.CalculateCore
             // A flat map at any other height takes the scaled branch below.
             if (maxValue < minValue || (maxValue == 0.0 && minValue == 0.0))
             {
-                double tt = maxValue;
-                for (int i = 0; i < BufSize; i++) pnMap[i] = pdMap[i] != double.MaxValue ? (int)tt : int.MaxValue;
+                for (int i = 0; i < BufSize; i++) pnMap[i] = pdMap[i] != double.MaxValue ? (int)maxValue : int.MaxValue;
             }
             else
             {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text;
 using MELTETIX.WGT.Log;
 using MELTETIX.WGT.Models.HostModel;
 
@@ -76,7 +75,6 @@ namespace MELTETIX.CalculateCore
             IntFileData intFileData;
             List<byte[]> pby = new List<byte[]>();
             FileStream rfile = new FileStream(readfile, FileMode.Open, FileAccess.Read);
-            Decoder decoder = UTF32Encoding.UTF32.GetDecoder();
             byte[] intbuf = new byte[4];
             byte[] intbuf2 = new byte[4];
             byte[] boolbuf = new byte[4];
@@ -141,7 +139,6 @@ namespace MELTETIX.CalculateCore
         public byte[] IntDataAcq(string readfile)
         {
             FileStream rfile = new FileStream(readfile, FileMode.Open, FileAccess.Read);
-            Decoder decoder = UTF32Encoding.UTF32.GetDecoder();
             byte[] intbuf = new byte[4];
             byte[] intbuf2 = new byte[4];
             byte[] boolbuf = new byte[4];
@@ -211,11 +208,11 @@ namespace MELTETIX.CalculateCore
             rfile.Read(doublebuf7, 0, doublebuf7.Length);
             // The header stores the wafer centre as row first, then column, so the row value goes
             // to cowY.
-            double d2 = BitConverter.ToDouble(doublebuf7, 0);
-            dMap.cowY = d2;
+            double waferCenterRow = BitConverter.ToDouble(doublebuf7, 0);
+            dMap.cowY = waferCenterRow;
             rfile.Read(doublebuf8, 0, doublebuf8.Length);
-            double d3 = BitConverter.ToDouble(doublebuf8, 0);
-            dMap.cowX = d3;
+            double waferCenterCol = BitConverter.ToDouble(doublebuf8, 0);
+            dMap.cowX = waferCenterCol;
             rfile.Read(doublebuf9, 0, doublebuf9.Length);
             double notchAngle = BitConverter.ToDouble(doublebuf9, 0);
             dMap.notchAngle = notchAngle;
